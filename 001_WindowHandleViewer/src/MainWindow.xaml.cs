@@ -226,10 +226,17 @@ namespace WindowHandleViewer
             // ShowDialog returns bool?, so a cancelled or closed dialog is not true.
             if (dialog.ShowDialog() == true)
             {
-                // FileMode.Create overwrites an existing file.
-                using (var sw = File.Open(dialog.FileName, FileMode.Create, FileAccess.Write, FileShare.Read))
+                try
                 {
-                    LoadWriter.Save(sw, this);
+                    // FileMode.Create overwrites an existing file.
+                    using (var sw = File.Open(dialog.FileName, FileMode.Create, FileAccess.Write, FileShare.Read))
+                    {
+                        LoadWriter.Save(sw, this);
+                    }
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show("保存でエラーが発生しました。\n\n" + e.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -242,9 +249,9 @@ namespace WindowHandleViewer
 
             if (dialog.ShowDialog() == true)
             {
-                using (var sw = File.Open(dialog.FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                try
                 {
-                    try
+                    using (var sw = File.Open(dialog.FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         LoadWriter.Load(sw, this);
                         
@@ -258,10 +265,10 @@ $@"次の情報をロードしました。
 ウィンドウ情報: {Binding_Windows.Count}個
 プロセス: {Binding_Processes.Count}個", "通知");
                     }
-                    catch (Exception e)
-                    {
-                        MessageBox.Show("読み込みでエラーが発生しました。\n\n" + e.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
-                    }
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show("読み込みでエラーが発生しました。\n\n" + e.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

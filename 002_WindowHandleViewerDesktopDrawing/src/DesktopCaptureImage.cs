@@ -36,12 +36,17 @@ namespace WindowHandleViewer.DesktopDrawing
 			targetRect.Height = (int)rect.Height;
 
 			// Draws on a clone so the stored capture stays unmarked for later saves and marks.
-			Image targetImage = (Image)_sourceImage.Clone();
-			Graphics g = Graphics.FromImage(targetImage);
-			g.FillRectangle(new SolidBrush(System.Drawing.Color.FromArgb(80, System.Drawing.Color.Yellow)), targetRect);
-			g.DrawRectangle(new System.Drawing.Pen(System.Drawing.Color.FromArgb(180, System.Drawing.Color.Red), 5.0F), targetRect);
-			g.Dispose();
-			return targetImage.CreateImageSource();
+			using (Image targetImage = (Image)_sourceImage.Clone())
+			{
+				using (Graphics g = Graphics.FromImage(targetImage))
+				using (SolidBrush brush = new SolidBrush(System.Drawing.Color.FromArgb(80, System.Drawing.Color.Yellow)))
+				using (System.Drawing.Pen pen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(180, System.Drawing.Color.Red), 5.0F))
+				{
+					g.FillRectangle(brush, targetRect);
+					g.DrawRectangle(pen, targetRect);
+				}
+				return targetImage.CreateImageSource();
+			}
 		}
 
 		public System.Windows.Size GetImageSize()

@@ -244,7 +244,7 @@ namespace WindowHandleViewer.Models
 			var magicMarkFromFile = reader.ReadBytes(magicMark.Length);
 			for (int i = 0; i < magicMark.Length; i++)
 			{
-				if (magicMark[i] != magicMarkFromFile[i]) throw new NotSupportedException("指定されたファイルは正しくありません。");
+				if (i >= magicMarkFromFile.Length || magicMark[i] != magicMarkFromFile[i]) throw new NotSupportedException("指定されたファイルは正しくありません。");
 			}
 
 			UInt64 versionNumber = reader.ReadUInt64();
@@ -288,7 +288,7 @@ namespace WindowHandleViewer.Models
 			var ProcessSectionStartMarkReaded = reader.ReadBytes(processSectionStartMarkBytes.Length);
 			for (int i = 0; i < processSectionStartMarkBytes.Length; i++)
 			{
-				if (processSectionStartMarkBytes[i] != ProcessSectionStartMarkReaded[i]) throw new NotSupportedException("指定されたファイルは正しくありません。", new Exception("プロセス情報セクションの開始マークが正しくありません。"));
+				if (i >= ProcessSectionStartMarkReaded.Length || processSectionStartMarkBytes[i] != ProcessSectionStartMarkReaded[i]) throw new NotSupportedException("指定されたファイルは正しくありません。", new Exception("プロセス情報セクションの開始マークが正しくありません。"));
 			}
 
 			UInt32 processListCount = reader.ReadUInt32();

@@ -100,6 +100,12 @@ namespace WindowHandleViewer.Models {
             NativeUtil.EnumChildWindows(
                 hParentWnd,
                 (System.IntPtr hChildWnd, System.IntPtr lparam) => {
+                    // EnumChildWindows also walks the descendants; only direct children are listed
+                    // here, as the recursion lists the rest.
+                    if (NativeUtil.GetAncestor(hChildWnd, 1) != hParentWnd) {
+                        return true;
+                    }
+
                     var info = new WindowHandleInfo();
                     info.Handle = hChildWnd;
                     info.Name = GetWindowName(hChildWnd);
