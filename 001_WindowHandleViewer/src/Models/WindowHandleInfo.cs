@@ -101,7 +101,7 @@ namespace WindowHandleViewer.Models {
                 hParentWnd,
                 (System.IntPtr hChildWnd, System.IntPtr lparam) => {
                     // EnumChildWindows also walks the descendants; only direct children are listed
-                    // here, as the recursion lists the rest.
+                    // here, and the recursion below adds the deeper levels up to remainingNestCount.
                     if (NativeUtil.GetAncestor(hChildWnd, 1) != hParentWnd) {
                         return true;
                     }
