@@ -264,7 +264,7 @@ namespace WindowHandleViewer.Models
 			var buffImage = reader.ReadBytes((Int32)buffImageLength);
 			var strm = new System.IO.MemoryStream(buffImage);
 
-			DesktopCaptureImage desktopImage = DesktopCaptureImage.Create(strm, 0);
+			DesktopCaptureImage desktopImage = DesktopCaptureImage.Create(strm, DesktopCaptureImage.ImageTypePng);
 
 			// Window Info:		ウィンドウ情報の順列
 			var winHandlesectionMarkBytes = _encShiftJIS.GetBytes(_winHandleSectionStart);
