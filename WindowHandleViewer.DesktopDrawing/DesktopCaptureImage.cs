@@ -81,17 +81,17 @@ namespace WindowHandleViewer.DesktopDrawing
 				if (rightPos < r.Right) rightPos = r.Right;  //最大の幅
 				if (bottomPos < r.Bottom) bottomPos = r.Bottom; //最大の高さ
 			}
-			Bitmap _image = new Bitmap(rightPos, bottomPos);
+			Bitmap image = new Bitmap(rightPos, bottomPos);
 			
 	
-			Graphics g = Graphics.FromImage(_image);
+			Graphics g = Graphics.FromImage(image);
 
 
 			// Source and destination both start at (0,0), so bitmap pixels line up with screen
 			// coordinates.
 			g.CopyFromScreen(new System.Drawing.Point(0, 0), new System.Drawing.Point(0, 0), new  System.Drawing.Size(rightPos, bottomPos));
 			g.Dispose();
-			return new DesktopCaptureImage(_image);
+			return new DesktopCaptureImage(image);
 
 		}
 

@@ -40,13 +40,13 @@ namespace WindowHandleViewer.ExtendedControls {
         public ClickableGrid() {
             // Hooks the bubbling MouseLeftButtonDown. If a child element marks the event handled
             // first, this handler does not run.
-            MouseLeftButtonDown += new MouseButtonEventHandler(ClickablePanel_MouseLeftButtonDown);
+            MouseLeftButtonDown += new MouseButtonEventHandler(ClickableGrid_MouseLeftButtonDown);
         }
 
         /// <summary>
         /// Fires on button down, not on release.
         /// </summary>
-        private void ClickablePanel_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
+        private void ClickableGrid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
             var param = new ClickableControlClickParameter();
             param.OriginalEventArgument = e;
             // The parameter is built before CanExecute, so CanExecute and Execute receive the same
