@@ -43,7 +43,7 @@ namespace WindowHandleViewer
             /// <summary>プロセスによりウィンドウを選別する</summary>
             public static readonly int ProcessGroups = 1;
             /// <summary>位置情報により選別する</summary>
-            public static readonly int LocationFilterd = 2;
+            public static readonly int LocationFiltered = 2;
         }
 
         DesktopCaptureImage _captureImage;
@@ -179,7 +179,7 @@ namespace WindowHandleViewer
 
             Binding_LocationFilteredWindows = _filteringHandleInfosByLocation(Binding_Windows, actualP);
             
-            Binding_TabIndex = MainWindowViewModel.TabIndex.LocationFilterd;
+            Binding_TabIndex = MainWindowViewModel.TabIndex.LocationFiltered;
         }
 
         /// <summary>

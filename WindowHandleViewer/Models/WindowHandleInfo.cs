@@ -15,23 +15,23 @@ namespace WindowHandleViewer.Models {
         private string _class;
         private Rect _bounds;
         private uint? _processId;
-        private WindowHandleInfoCollection _childen;
+        private WindowHandleInfoCollection _children;
 
         public System.IntPtr Handle { get { return _handle; } set { _handle = value; } }
         public string Name { get { return _name; } set { _name = value; } }
         public string Class { get { return _class; } set { _class = value; } }
         public Rect Bounds { get { return _bounds; } set { _bounds = value; } }
         public uint? ProcessId { get { return _processId; } set { _processId = value; } }
-        public WindowHandleInfoCollection Children { get { return _childen; } }
+        public WindowHandleInfoCollection Children { get { return _children; } }
 
         public WindowHandleInfo() {
             _name = null;
             _class = null;
-            _childen = new WindowHandleInfoCollection();
+            _children = new WindowHandleInfoCollection();
         }
 
         public WindowHandleInfo(IEnumerable<WindowHandleInfo> children) : this() {
-            _childen.AddRange(children);
+            _children.AddRange(children);
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace WindowHandleViewer.Models {
                 _class = _class,
                 _bounds = _bounds,
                 _processId = _processId,
-                _childen = children
+                _children = children
             };
         }
 
