@@ -71,11 +71,10 @@ namespace WindowHandleViewer.DesktopDrawing
 		/// </summary>
 		public static DesktopCaptureImage Create()
 		{
-			System.Windows.Forms.Screen[] scs = System.Windows.Forms.Screen.AllScreens;
 			int rightPos = 0; // 幅
 			int bottomPos = 0; // 高さ
 
-			foreach (Screen screen in scs)
+			foreach (Screen screen in Screen.AllScreens)
 			{
 				Rectangle r = screen.Bounds;
 				if (rightPos < r.Right) rightPos = r.Right;  //最大の幅

@@ -135,8 +135,8 @@ namespace WindowHandleViewer
             Binding_WindowState = originalWindowState;
 
             // 再前面に表示！
-            (Application.Current.MainWindow).Topmost = true;
-            (Application.Current.MainWindow).Topmost = false;
+            Application.Current.MainWindow.Topmost = true;
+            Application.Current.MainWindow.Topmost = false;
 
             // プロセス情報を更新する
             Binding_Processes = ProcessHandleInfo.GetProcesses(Binding_Windows);
